@@ -1,0 +1,9 @@
+namespace Selletec.ErpLink.VismaSpcs
+{
+	internal enum ComponentImportAction
+	{
+		OnlyCreate,
+		OnlyUpdate,
+		CreateOrUpdate
+	}
+}
