@@ -42,7 +42,7 @@ namespace Selletec.ErpLink.VismaSpcs
                 throw new InvalidOperationException(String.Format("File was not found, please check utility settings. [AdkPath: \"{0}\"]",
                                                         adkNetWrapperAssembly));
 
-            Assembly wrapperAssembly = Assembly.LoadFile(adkNetWrapperAssembly);
+            Assembly wrapperAssembly = Assembly.LoadFile(System.IO.Path.GetFullPath(adkNetWrapperAssembly));
 
             _apiClass = wrapperAssembly.GetType("AdkNetWrapper.Api");
             _errorType = wrapperAssembly.GetType("AdkNetWrapper.Api+ADKERROR");
