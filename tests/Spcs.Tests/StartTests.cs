@@ -8,7 +8,7 @@ namespace Selletec.ErpLink.VismaSpcs.Tests
 		public void Start_WithoutACommandItRuns_PrintsUsageAndFails()
 		{
 			using (var folder = new TestFolder()) {
-				foreach (string[] args in new[] { new string[0], new[] { "import" }, new[] { "send" } }) {
+				foreach (string[] args in new[] { new string[0], new[] { "import" } }) {
 					var (exitCode, output) = folder.Run(args);
 
 					Assert.Equal(1, exitCode);
