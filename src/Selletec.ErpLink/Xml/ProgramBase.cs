@@ -69,9 +69,15 @@ namespace Selletec.ErpLink.Xml
 		private void Import(IEnumerable<string> orderFiles)
 		{
 			IImporter importer = CreateImporter();
+			XslCompiledTransform transform = null;
+			if (!string.IsNullOrEmpty(Settings.ImportXslt)) {
+				transform = new XslCompiledTransform();
+				transform.Load(Settings.ImportXslt);
+			}
+
 			InSession(importer, () => {
 				foreach (string orderFile in orderFiles) {
-					Console.WriteLine(importer.Import(ReadOrder(orderFile, importer)));
+					Console.WriteLine(importer.Import(ReadOrder(orderFile, importer, transform)));
 				}
 			});
 		}
@@ -79,16 +85,14 @@ namespace Selletec.ErpLink.Xml
 		/// <summary>
 		/// Reads an order, turned into the import document by the settings' XSLT when they name one.
 		/// </summary>
-		private XmlDocument ReadOrder(string orderFile, IImporter importer)
+		private static XmlDocument ReadOrder(string orderFile, IImporter importer, XslCompiledTransform transform)
 		{
 			var order = new XmlDocument();
-			if (string.IsNullOrEmpty(Settings.ImportXslt)) {
+			if (transform == null) {
 				order.Load(orderFile);
 				return order;
 			}
 
-			var transform = new XslCompiledTransform();
-			transform.Load(Settings.ImportXslt);
 			var arguments = new XsltArgumentList();
 			var extensionProvider = importer as IExtensionProvider;
 			if (extensionProvider != null) extensionProvider.AddXsltExtensions(arguments);
