@@ -172,7 +172,7 @@ namespace Selletec.ErpLink.VismaSpcs
                 object[] parameters = new object[3];
                 parameters[0] = handle;
                 parameters[1] = fieldId;
-                parameters[2] = (double)value;
+                parameters[2] = value;
                 CheckError(_apiMethods["AdkSetDouble"].Invoke(null, parameters));
             }
             else if (value is string)

@@ -103,7 +103,7 @@ namespace Selletec.ErpLink.VismaSpcs
                             Field.Find(_updatedFields, element.GetAttribute(SEARCH_FIELD_ATTRIBUTE)) :
                             null;
             _action = (ComponentImportAction)Enum.Parse(typeof(ComponentImportAction),
-                                                        XmlHelper.GetAttribute(element, ACTION_ATTRIBUTE, ComponentImportAction.CreateOrUpdate.ToString()));
+                                                        XmlHelper.GetAttribute(element, ACTION_ATTRIBUTE, DEFAULT_ACTION.ToString()));
         }
 
         private static Field[][] GetRows(XmlNode componentElement, string fieldApiPrefix, Dictionary<string, object> variables)

@@ -113,9 +113,9 @@ namespace Selletec.ErpLink.VismaSpcs
             }
         }
 
-        private static string GetTableApiName(string fieldName)
+        private static string GetTableApiName(string tableName)
         {
-            return "ADK_DB_" + fieldName.ToUpperInvariant();
+            return "ADK_DB_" + tableName.ToUpperInvariant();
         }
 
         private List<FieldValue> FetchRow(DataWrapper wrapper, VismaSpcsExportQuery query)
